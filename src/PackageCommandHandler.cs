@@ -272,7 +272,7 @@ namespace Xamarin.Components
 
 			// The default is the string "false", which Convert.ToBoolean turns into false, just as
 			// it handles a YAML boolean.
-			spec.SkipDocs = Convert.ToBoolean(root.GetValueOrDefaultOrError ("skip_docs", () => "false"));
+			spec.SkipDocs = Convert.ToBoolean(root.GetValueOrDefaultOrError ("skip_docs", () => (object)"false"));
 
 			spec.Name = root.GetValueOrDefaultOrError<string> ("name", errorMessage: "You must provide a component name.");
 			spec.Publisher = root.GetValueOrDefaultOrError<string> ("publisher", errorMessage: "You must specify the component publisher.");

@@ -480,6 +480,7 @@ namespace Xamarin.Components
 		{
 			if (!verbose)
 				return;
+			Log.Info (message, fmt);
 		}
 
 		public void ShowHelp ()

@@ -33,7 +33,7 @@ namespace Xamarin.Components
 			try {
 				updateInformation = client.DownloadString (uriBuilder.Uri);
 			} catch (Exception e) {
-				Log.Fatal ("Failed to download update information: {0}", e.Message);
+				Log.Fatal ("Failed to download update information: {0}", 1, e.Message);
 			}
 
 			var update = JsonConvert.DeserializeObject<ToolUpdate> (updateInformation);
@@ -61,7 +61,7 @@ namespace Xamarin.Components
 			try {
 				client.DownloadFile (update.DownloadUrl, downloadLocation);
 			} catch (Exception e) {
-				Log.Fatal ("Failed to download update: {0}", e.Message);
+				Log.Fatal ("Failed to download update: {0}", 1, e.Message);
 			}
 
 			Log.Info ("Installing v{0}...", update.Version);
@@ -87,7 +87,7 @@ namespace Xamarin.Components
 			} catch (Exception e) {
 				CleanUpZipFile (zf, zipStream, downloadLocation);
 				CleanUpExtractedFiles ();
-				Log.Fatal ("Could not extract update: {0}", e.Message);
+				Log.Fatal ("Could not extract update: {0}", 1, e.Message);
 			} finally {
 				CleanUpZipFile (zf, zipStream, downloadLocation);
 			}
@@ -96,13 +96,13 @@ namespace Xamarin.Components
 			try {
 				File.Move (oldLocation, Path.ChangeExtension (oldLocation, ".old"));
 			} catch (Exception e) {
-				Log.Fatal ("Could not move old version to self-update: {0}", e.Message);
+				Log.Fatal ("Could not move old version to self-update: {0}", 1, e.Message);
 			}
 
 			try {
 				File.Move (oldLocation + ".new", oldLocation);
 			} catch (Exception e) {
-				Log.Fatal ("Could not move new version into place to self-update: {0}", e.Message);
+				Log.Fatal ("Could not move new version into place to self-update: {0}", 1, e.Message);
 			}
 
 			Log.Info ("Done!");

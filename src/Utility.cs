@@ -44,7 +44,7 @@ namespace Xamarin.Components {
 		                                               object, object> data,
 		                                               string value,
 		                                               Func<T> @default = null,
-		                                               string error = null,
+		                                               string errorMessage = null,
 		                                               object[] args = null) where T : class
 		{
 			// A key whose value is not a T is handled like a missing key.
@@ -56,13 +56,13 @@ namespace Xamarin.Components {
 				return @default ();
 			}
 
-			if (error == null) {
+			if (errorMessage == null) {
 				Log.Fatal ("Could not find {0} matching type {1} in YAML data.",
 				           1,
 				           new [] { value, typeof(T).Name });
 			}
 
-			Log.Fatal (error, 1, args);
+			Log.Fatal (errorMessage, 1, args);
 			return default(T);
 		}
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Xamarin.Components.Packaging.Manifest;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 
