@@ -80,7 +80,7 @@ namespace Xamarin.Components
 				Stream pakStream;
 
 				try {
-					pakStream = File.Create (outputFilename);
+					pakStream = File.Create (outputFile);
 				} catch (Exception exc) {
 					Log.Error ("Could not write output to target path {0}: {1}", 
 						outputFile, exc.Message);
@@ -111,10 +111,9 @@ namespace Xamarin.Components
 					// Since we now have a file, delete it and create a directory instead
 					File.Delete (tempDir);
 
-					// Create the directory, and make sure the path is platform independent
-					// by making it relative to the current directory. We manually put a '\' in front
-					// of the path because the ':' character breaks the path.
-					tempDir = string.Format (".{0}{1}", '\\', Path.GetFileName (tempDir));
+					// Create the directory under the current directory. NuGet's file resolver mangles
+					// relative paths that it is handed, so the full path is passed on.
+					tempDir = Path.GetFullPath (Path.GetFileName (tempDir));
 
 					Directory.CreateDirectory (tempDir);
 
