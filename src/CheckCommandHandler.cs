@@ -100,6 +100,7 @@ namespace Xamarin.Components
 				server = "https://components-dev.example";
 			else if (staging)
 				server = "https://components-staging.example";
+			server = Environment.GetEnvironmentVariable ("COMPONENTS_SERVER") ?? server;
 			
 
 			// Runs before the version query, which sends the cookie jar from Utility.GetCookieJar.

@@ -59,6 +59,7 @@ namespace Xamarin.Components
 			string server = "https://components.example";
 			server = development ? "https://components-dev.example" : (staging ? 
 				"https://components-stage.example" : server);
+			server = Environment.GetEnvironmentVariable ("COMPONENTS_SERVER") ?? server;
 			
 			Utility.RunLoginWorkflowIfMissingCookie(this, staging, development, server, user, password);
 		

@@ -53,6 +53,7 @@ namespace Xamarin.Components
 
 			var server = "https://store.example";
 			server = development ? "https://dev.store.example" : staging ? "https://staging.store.example" : server;
+			server = Environment.GetEnvironmentVariable ("COMPONENTS_SERVER") ?? server;
 			Log.Info ("Using server {0}.", server);
 
 			Utility.RunLoginWorkflowIfMissingCookie (this, staging, development, server);

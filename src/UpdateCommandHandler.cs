@@ -24,7 +24,7 @@ namespace Xamarin.Components
 			Log.Info ("You are currently using xamarin-component v{0}. Checking for updates...", currentVersion);
 
 			var client = new WebClient ();
-			var uriBuilder = new UriBuilder ("https://store.example/api/check_tool_updates");
+			var uriBuilder = new UriBuilder ((Environment.GetEnvironmentVariable ("COMPONENTS_SERVER") ?? "https://store.example") + "/api/check_tool_updates");
 			var query = HttpUtility.ParseQueryString ("");
 			query.Add ("xamarin-component", currentVersion);
 			uriBuilder.Query = query.ToString ();

@@ -10,6 +10,7 @@ namespace Xamarin.Components.Tests
 	{
 		public readonly string Dir = Path.Combine (Path.GetTempPath (), "xc-tests-" + Guid.NewGuid ().ToString ("N"));
 		public readonly Dictionary<string, string> Env = new Dictionary<string, string> ();
+		public string Program = typeof (InstallCommandHandler).Assembly.Location;
 
 		public Tool ()
 		{
@@ -33,7 +34,7 @@ namespace Xamarin.Components.Tests
 				WorkingDirectory = Dir, UseShellExecute = false,
 				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
 			};
-			info.ArgumentList.Add (typeof (InstallCommandHandler).Assembly.Location);
+			info.ArgumentList.Add (Program);
 			foreach (var arg in args)
 				info.ArgumentList.Add (arg);
 			foreach (var pair in Env)
