@@ -139,6 +139,9 @@ namespace Xamarin.Components.Tests
 				Assert.Contains ("lib/MonoTouch10/Awesome.dll", entries);
 				Assert.Contains ("extras/Details.md", entries);
 				Assert.Contains ("extras/Details.html", entries);
+				using (var archive = ZipFile.OpenRead (Path.Combine (Path.GetDirectoryName (xam), "awesome.1.0.nupkg")))
+				using (var reader = new StreamReader (archive.GetEntry ("extras/Details.html").Open ()))
+					Assert.Contains ("<h1>awesome details</h1>", reader.ReadToEnd ());
 				Assert.Contains ("samples/AwesomeSample/AwesomeSample.sln", entries);
 			}
 		}
