@@ -482,7 +482,7 @@ namespace Xamarin.Components
 				} else {
 					// Look for icons using the full template path because I don't trust dealing with relative paths.
 					spec.IconPaths.AddRange (templatePackage.ProvidedIcons.Select ((icon) => {
-						var iconFileName = String.Format ("{0}.png", icon);
+						var iconFileName = Path.GetFileName (icon.ZipFilePath);
 						// Skips template icons whose file name matches one already given; the null
 						// returned is filtered out below.
 						if (spec.IconPaths.Any (i => Path.GetFileName (i).Equals (iconFileName))) {

@@ -107,6 +107,21 @@ namespace Xamarin.Components.Tests
 		}
 
 		[Fact]
+		public void CreateManuallyTakesTheRestFromATemplatePackage ()
+		{
+			using (var tool = new Tool ()) {
+				var xam = tool.MakePackage (skipDocs: false);
+				var result = tool.Run (null, "create-manually", "awesome-1.1.xam", "--in=" + xam, "--summary=New summary");
+				Assert.True (result.Code == 0, result.Output);
+				Assert.Equal (0, tool.Run (null, "validate", tool.InDir ("awesome-1.1.xam")).Code);
+				Assert.Contains ("awesome-1.1/component/icons/awesome_128x128.png", Entries (tool.InDir ("awesome-1.1.xam")));
+				using (var archive = ZipFile.OpenRead (tool.InDir ("awesome-1.1.xam")))
+				using (var reader = new StreamReader (archive.GetEntry ("awesome-1.1/component/Manifest.xml").Open ()))
+					Assert.Contains ("<summary>New summary</summary>", reader.ReadToEnd ());
+			}
+		}
+
+		[Fact]
 		public void CreateManuallyRefusesANonSquareIcon ()
 		{
 			using (var tool = new Tool ()) {
