@@ -31,7 +31,7 @@ namespace Xamarin.Components
 				// Help.
 				{ "h|help", "Show this message and exit", v => showHelp = v != null },
 				{ "v|verbose", "Show additional information.", v => verbose = v != null },
-				{ "d|description", "Explicitly use specified description file for NuGet package description",
+				{ "d|description=", "Explicitly use specified description file for NuGet package description",
 					d => descFile = d },
 			};
 

@@ -160,5 +160,18 @@ namespace Xamarin.Components.Tests
 				Assert.Contains ("samples/AwesomeSample/AwesomeSample.sln", entries);
 			}
 		}
+
+		[Fact]
+		public void TransformTakesTheDescriptionFromTheGivenFile ()
+		{
+			using (var tool = new Tool ()) {
+				var xam = tool.MakePackage ();
+				File.WriteAllText (tool.InDir ("desc.md"), "My own description.");
+				Assert.Equal (0, tool.Run (null, "transform", "-d", "desc.md", xam).Code);
+				using (var archive = ZipFile.OpenRead (Path.Combine (Path.GetDirectoryName (xam), "awesome.1.0.nupkg")))
+				using (var reader = new StreamReader (archive.GetEntry ("awesome.nuspec").Open ()))
+					Assert.Contains ("<description>My own description.</description>", reader.ReadToEnd ());
+			}
+		}
 	}
 }
