@@ -63,7 +63,7 @@ namespace Xamarin.Components
 		public bool ExitAtEnd {
 			get;
 			set;
-		}
+		} = true;
 		
 		public bool Found {
 			get;

@@ -56,10 +56,16 @@ namespace Xamarin.Components.Tests
 		{
 			using (var store = new Store ()) {
 				SubmitTwoVersions (store);
-				Assert.Contains ("Verified that component exists.", store.Tool.Run (null, "check", "awesome").Output);
+				var found = store.Tool.Run (null, "check", "awesome");
+				Assert.Equal (0, found.Code);
+				Assert.Contains ("Verified that component exists.", found.Output);
 				Assert.Contains ("Verified that component exists.", store.Tool.Run (null, "check", "--version=2.0", "awesome").Output);
-				Assert.Contains ("Could not find component `awesome', version 3.0", store.Tool.Run (null, "check", "--version=3.0", "awesome").Output);
-				Assert.Contains ("Could not find component `nothere'", store.Tool.Run (null, "check", "nothere").Output);
+				var noVersion = store.Tool.Run (null, "check", "--version=3.0", "awesome");
+				Assert.Equal (1, noVersion.Code);
+				Assert.Contains ("Could not find component `awesome', version 3.0", noVersion.Output);
+				var missing = store.Tool.Run (null, "check", "nothere");
+				Assert.Equal (1, missing.Code);
+				Assert.Contains ("Could not find component `nothere'", missing.Output);
 			}
 		}
 
