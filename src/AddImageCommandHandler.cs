@@ -115,7 +115,6 @@ namespace Xamarin.Components
 
 				if (bool.Parse (jo ["success"].ToString ())) {
 					Log.Info ("Successfully attached image {0} to component {1}.", Path.GetFileName (imageFilePath), alias);
-					Environment.Exit (0);
 				} else {
 					Log.Error ("Failed to attach image {0} to component {1}.", Path.GetFileName (imageFilePath), alias);
 					Log.Error ("Errors follow:");

@@ -90,8 +90,11 @@ namespace Xamarin.Components.Tests
 			using (var store = new Store ()) {
 				SubmitTwoVersions (store);
 				var image = store.Tool.InDir ("awesome", "component", "awesome_128x128.png");
-				Assert.Equal (0, store.Tool.Run (null, "add-image", "-v=2.0", "awesome", image).Code);
+				var both = store.Tool.Run (null, "add-image", "-v=2.0", "awesome", image, store.Tool.InDir ("awesome", "component", "awesome_512x512.png"));
+				Assert.Equal (0, both.Code);
+				Assert.Equal (2, both.Output.Split ("Success!").Length - 1);
 				Assert.True (File.Exists (Path.Combine (store.Data, "awesome", "images", "2.0", "awesome_128x128.png")));
+				Assert.True (File.Exists (Path.Combine (store.Data, "awesome", "images", "2.0", "awesome_512x512.png")));
 				var unknown = store.Tool.Run (null, "add-image", "nothere", image);
 				Assert.Equal (1, unknown.Code);
 				Assert.Contains ("Component nothere does not exist", unknown.Output);
