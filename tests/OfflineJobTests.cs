@@ -13,6 +13,13 @@ namespace Xamarin.Components.Tests
 				return archive.Entries.Select (e => e.FullName).ToArray ();
 		}
 
+		static string EntryText (string zip, string name)
+		{
+			using (var archive = ZipFile.OpenRead (zip))
+			using (var reader = new StreamReader (archive.GetEntry (name).Open ()))
+				return reader.ReadToEnd ();
+		}
+
 		[Fact]
 		public void HelpListsCommandsAndShowsOneCommandsHelp ()
 		{
@@ -115,9 +122,7 @@ namespace Xamarin.Components.Tests
 				Assert.True (result.Code == 0, result.Output);
 				Assert.Equal (0, tool.Run (null, "validate", tool.InDir ("awesome-1.1.xam")).Code);
 				Assert.Contains ("awesome-1.1/component/icons/awesome_128x128.png", Entries (tool.InDir ("awesome-1.1.xam")));
-				using (var archive = ZipFile.OpenRead (tool.InDir ("awesome-1.1.xam")))
-				using (var reader = new StreamReader (archive.GetEntry ("awesome-1.1/component/Manifest.xml").Open ()))
-					Assert.Contains ("<summary>New summary</summary>", reader.ReadToEnd ());
+				Assert.Contains ("<summary>New summary</summary>", EntryText (tool.InDir ("awesome-1.1.xam"), "awesome-1.1/component/Manifest.xml"));
 			}
 		}
 
@@ -154,9 +159,7 @@ namespace Xamarin.Components.Tests
 				Assert.Contains ("lib/MonoTouch10/Awesome.dll", entries);
 				Assert.Contains ("extras/Details.md", entries);
 				Assert.Contains ("extras/Details.html", entries);
-				using (var archive = ZipFile.OpenRead (Path.Combine (Path.GetDirectoryName (xam), "awesome.1.0.nupkg")))
-				using (var reader = new StreamReader (archive.GetEntry ("extras/Details.html").Open ()))
-					Assert.Contains ("<h1>awesome details</h1>", reader.ReadToEnd ());
+				Assert.Contains ("<h1>awesome details</h1>", EntryText (Path.Combine (Path.GetDirectoryName (xam), "awesome.1.0.nupkg"), "extras/Details.html"));
 				Assert.Contains ("samples/AwesomeSample/AwesomeSample.sln", entries);
 			}
 		}
@@ -168,9 +171,7 @@ namespace Xamarin.Components.Tests
 				var xam = tool.MakePackage ();
 				File.WriteAllText (tool.InDir ("desc.md"), "My own description.");
 				Assert.Equal (0, tool.Run (null, "transform", "-d", "desc.md", xam).Code);
-				using (var archive = ZipFile.OpenRead (Path.Combine (Path.GetDirectoryName (xam), "awesome.1.0.nupkg")))
-				using (var reader = new StreamReader (archive.GetEntry ("awesome.nuspec").Open ()))
-					Assert.Contains ("<description>My own description.</description>", reader.ReadToEnd ());
+				Assert.Contains ("<description>My own description.</description>", EntryText (Path.Combine (Path.GetDirectoryName (xam), "awesome.1.0.nupkg"), "awesome.nuspec"));
 			}
 		}
 	}
