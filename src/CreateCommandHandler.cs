@@ -70,7 +70,7 @@ namespace Xamarin.Components
 
         /// <summary>
         /// The second argument is the target directory as typed on the command line, not a
-        /// component name; it becomes the id when the user accepts the directory name.
+        /// component name; its last folder name becomes the id when the user accepts the directory name.
         /// </summary>
         private static void CreateYamlBase (string targetFile, string componentName)
         {
@@ -82,7 +82,7 @@ namespace Xamarin.Components
             Utility.PromptForSimpleProperty ("Your component needs a great name. What do you want to call it? ", name => yamlData.Add ("name", name), false);
             bool useSlug = Utility.PromptForYesNoResponse ("We need a short way to identify your component. Should we use the directory name (Y/n)? ", true);
             if (useSlug)
-                yamlData.Add ("id", componentName);
+                yamlData.Add ("id", Path.GetFileName (Path.GetFullPath (componentName).TrimEnd (Path.DirectorySeparatorChar)));
             else {
                 if (Utility.PromptForYesNoResponse ("Should we instead turn your component name into a slug (Y/n)? ", true))
                     yamlData.Add ("id", Utility.Slugify ((string)yamlData ["name"]));
@@ -168,7 +168,7 @@ namespace Xamarin.Components
                 try {
                     var action = item.Value;
                     // The directory argument takes the component-name slot, so the markdown
-                    // headings and the default id come from the path as typed.
+                    // headings come from the path as typed, and the default id from its last folder.
                     action (targetFile, targetDirectory);
                     Log.Info ("  * [NEW] {0}", targetFile);
                 } catch (Exception ex) {

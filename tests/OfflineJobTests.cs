@@ -49,6 +49,9 @@ namespace Xamarin.Components.Tests
 				Assert.Contains ("version: \"1.0\"", yaml);
 				foreach (var file in new[] { "Details.md", "GettingStarted.md", "License.md", "awesome_128x128.png", "awesome_512x512.png" })
 					Assert.True (File.Exists (tool.InDir ("awesome", "component", file)), file);
+				tool.Run ("Nested Lib\ny\n1.0\nMe\nhttp://me.example\nA nested lib.\n", "create", Path.Combine ("nested", "lib") + "/");
+				Assert.Contains ("id: lib", File.ReadAllText (tool.InDir ("nested", "lib", "component", "component.yaml")));
+				Assert.True (File.Exists (tool.InDir ("nested", "lib", "component", "lib_512x512.png")));
 			}
 		}
 
