@@ -56,15 +56,15 @@ namespace Xamarin.Components
 
 		/// <summary>
 		/// Uses the path given under yamlKey. If that is blank, it takes the first file named
-		/// fileName found at any depth under directory. A file sitting directly in directory comes
-		/// back as its bare name, so target/Details.md gives Details.md, ready for the caller to
-		/// combine with target.
+		/// fileName found at any depth under directory. A file found there comes back relative to
+		/// directory, so target/Details.md gives Details.md, ready for the caller to combine with
+		/// target.
 		/// </summary>
 		string FindFile (Dictionary<object, object> yamlData, string yamlKey, string directory, string fileName, string error)
 		{
 			var filePath = yamlData.GetValueOrDefaultOrError<string> (yamlKey, () => null, null, null);
 			if (String.IsNullOrWhiteSpace(filePath))
-				filePath = Directory.GetFiles (directory, fileName, SearchOption.AllDirectories).FirstOrDefault();
+				filePath = Directory.GetFiles (directory, fileName, SearchOption.AllDirectories).Select (x => Path.GetRelativePath (directory, x)).FirstOrDefault();
 			
 			if (String.IsNullOrWhiteSpace(filePath))
 				Log.Fatal (error);
@@ -111,7 +111,7 @@ namespace Xamarin.Components
 			// A version parsed as a double is formatted with one decimal place, so 2.0 stays "2.0"
 			// instead of becoming "2", and 1.26 gives "1.3". Any other value, such as the string
 			// 1.2.3, is used as written.
-			var version = root ["version"] is double ? Convert.ToDouble (root ["version"]).ToString ("0.0") : root ["version"].ToString ();
+			var version = root ["version"] is double ? Convert.ToDouble (root ["version"]).ToString ("0.0", System.Globalization.CultureInfo.InvariantCulture) : root ["version"].ToString ();
 
 			var trial = (bool)root.GetValueOrDefaultOrError ("trial", () => (object)false);
 			var trialMarker = trial ? "-trial" : "";
@@ -188,11 +188,11 @@ namespace Xamarin.Components
 			spec.LicensePath = Path.Combine (target, FindFile (root, "license", target, "License.md", "Could not find path to License.md file in YAML skeleton."));
 			spec.GettingStartedPath = Path.Combine (target, FindFile (root, "getting-started", target, "GettingStarted.md", "Could not find path to GettingStarted.md file in YAML skeleton."));
 			var iconFiles = root.GetValueOrDefaultOrError ("icons", () => new object[0]).Cast<string> ().ToArray();
-			// Without an icons list, the search starts from the process's current directory, not
-			// the target. A match is any path containing icons, the separator, then a name ending
-			// .png, for example ./icons/app.png when / is the separator.
+			// Without an icons list, the search starts from the target, and each path is taken
+			// relative to it. A match is any path containing icons, the separator, then a name
+			// ending .png, for example icons/app.png when / is the separator.
 			if (iconFiles.Length == 0)
-				iconFiles = Directory.GetFiles (".", "*.*", SearchOption.AllDirectories).Where (x => System.Text.RegularExpressions.Regex.IsMatch (x, "icons" + Path.DirectorySeparatorChar.ToString (System.Globalization.CultureInfo.InvariantCulture) + ".*\\.png")).ToArray ();
+				iconFiles = Directory.GetFiles (target, "*.*", SearchOption.AllDirectories).Select (x => Path.GetRelativePath (target, x)).Where (x => System.Text.RegularExpressions.Regex.IsMatch (x, "icons" + Path.DirectorySeparatorChar.ToString (System.Globalization.CultureInfo.InvariantCulture) + ".*\\.png")).ToArray ();
 
 			if (iconFiles.Length == 0)
 				Log.Fatal ("No icons specified for the component. At least one icon, sized 128x128 or 512x512 is required.");

@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Xamarin.Components.Tests
@@ -65,6 +66,26 @@ namespace Xamarin.Components.Tests
 				Assert.Contains ("awesome-1.0/lib/ios/Awesome.dll", entries);
 				Assert.DoesNotContain (entries, e => e.Contains ("/docs/"));
 				Assert.Equal (0, tool.Run (null, "validate", xam).Code);
+			}
+		}
+
+		[Fact]
+		public void PackageFindsUnlistedIconsAndFilesUnderARelativeTarget ()
+		{
+			using (var tool = new Tool ()) {
+				var xam = tool.MakePackage ();
+				var c = tool.InDir ("awesome", "component");
+				var yaml = Path.Combine (c, "component.yaml");
+				File.WriteAllText (yaml, Regex.Replace (File.ReadAllText (yaml), "icons: \r\n(  - .*\r\n)+|license: License.md\r\n", ""));
+				Directory.CreateDirectory (Path.Combine (c, "icons"));
+				Directory.CreateDirectory (Path.Combine (c, "docs"));
+				foreach (var icon in Directory.GetFiles (c, "awesome_*.png"))
+					File.Move (icon, Path.Combine (c, "icons", Path.GetFileName (icon)));
+				File.Move (Path.Combine (c, "License.md"), Path.Combine (c, "docs", "License.md"));
+				var result = tool.Run (null, "package", Path.Combine ("awesome", "component"));
+				Assert.True (result.Code == 0, result.Output);
+				Assert.Contains ("awesome-1.0/component/icons/awesome_128x128.png", Entries (xam));
+				Assert.Contains ("awesome-1.0/component/License.md", Entries (xam));
 			}
 		}
 
