@@ -199,7 +199,7 @@ namespace Xamarin.Components
 
 		private void ExtractFilesFromTemplatePackage (string inPackage, string zipPath, string destinationPath)
 		{
-			var package = new ZipFile (inPackage);
+			using var package = new ZipFile (inPackage);
 			var fullDestinationPath = Path.GetFullPath (destinationPath);
 			// The separator is appended so the prefix test below cannot accept a sibling directory
 			// that merely starts with the same characters, e.g. ".../lib/ios2" against
@@ -231,12 +231,11 @@ namespace Xamarin.Components
 				}
 				var directory = Path.GetDirectoryName (toExtractPath);
 				Directory.CreateDirectory (directory);
-				// Neither the zip nor this stream is disposed here; a later extraction reopens the
-				// archive from disk, so each call reads it afresh.
+				// The zip is closed when this call ends; a later extraction reopens the archive
+				// from disk, so each call reads it afresh.
 				using (var stream = package.GetInputStream (entry)) {
-					// OpenWrite does not truncate, so if a longer file already exists at this path
-					// its trailing bytes remain after the copy.
-					using (var writeStream = File.OpenWrite (toExtractPath)) {
+					// Create truncates a file already at this path, so no old trailing bytes remain.
+					using (var writeStream = File.Create (toExtractPath)) {
 						int size = 2048;
 						byte[] data = new byte [8192];
 						// Read returns the byte count actually filled, so only that many bytes are
@@ -251,7 +250,7 @@ namespace Xamarin.Components
 
 		private void ExtractFileFromTemplatePackage (string inPackage, string pathInsideZip, string destinationPath)
 		{
-			var package = new ZipFile (inPackage);
+			using var package = new ZipFile (inPackage);
 			// The entry name must match exactly, including the "Name-Version/component/" root and
 			// forward slashes.
 			var zipEntry = package.GetEntry (pathInsideZip);
@@ -265,7 +264,7 @@ namespace Xamarin.Components
 			Directory.CreateDirectory (directory);
 
 			using (var stream = package.GetInputStream (zipEntry))
-			using (var writeStream = File.OpenWrite (destinationPath)) {
+			using (var writeStream = File.Create (destinationPath)) {
 				int size = 2048;
 				byte[] data = new byte [8192];
 				while ((size = stream.Read (data, 0, data.Length)) > 0) {
@@ -565,7 +564,11 @@ namespace Xamarin.Components
 					// to contain a solution named after its sample Id.
 					foreach (var sample in templatePackage.Manifest.Samples) {
 						var root = String.Format ("{0}-{1}", templatePackage.Manifest.Id, templatePackage.Manifest.Version);
-						var toExtractPath = Path.Combine (Path.GetTempPath (), spec.PackageFileName.Id, "samples", sample.Id);
+						var samplesPath = Path.GetFullPath (Path.Combine (Path.GetTempPath (), spec.PackageFileName.Id, "samples")) + Path.DirectorySeparatorChar;
+						var toExtractPath = Path.GetFullPath (Path.Combine (samplesPath, sample.Id));
+						// A sample id such as ".." must not lead the extraction out of the samples folder.
+						if (!toExtractPath.StartsWith (samplesPath, StringComparison.Ordinal))
+							throw new InvalidPackageException (String.Format ("Invalid component package {0}, sample {1} points outside of the samples folder.", inPackage, sample.Id));
 						var zipPath = String.Join ("/", root, "samples", sample.Id);
 						ExtractFilesFromTemplatePackage (inPackage, zipPath, toExtractPath);
 						spec.SampleSpecs.Add (new SampleSpec (Path.Combine (toExtractPath, sample.Id + ".sln"), sample.Name, sample.Summary, true));

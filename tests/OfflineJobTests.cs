@@ -142,11 +142,19 @@ namespace Xamarin.Components.Tests
 		{
 			using (var tool = new Tool ()) {
 				var xam = tool.MakePackage (skipDocs: false);
+				// Longer files left in the temp folder by an earlier run must not leave bytes behind.
+				tool.Env ["TMPDIR"] = tool.InDir ("tmp");
+				Directory.CreateDirectory (tool.InDir ("tmp", "awesome", "samples", "AwesomeSample"));
+				File.WriteAllText (tool.InDir ("tmp", "awesome", "Details.md"), "# a much longer text from an earlier run");
+				File.WriteAllText (tool.InDir ("tmp", "awesome", "samples", "AwesomeSample", "AwesomeSample.sln"), new string ('x', 200));
 				var result = tool.Run (null, "create-manually", "awesome-1.1.xam", "--in=" + xam, "--summary=New summary");
 				Assert.True (result.Code == 0, result.Output);
 				Assert.Equal (0, tool.Run (null, "validate", tool.InDir ("awesome-1.1.xam")).Code);
 				Assert.Contains ("awesome-1.1/component/icons/awesome_128x128.png", Entries (tool.InDir ("awesome-1.1.xam")));
 				Assert.Contains ("<summary>New summary</summary>", EntryText (tool.InDir ("awesome-1.1.xam"), "awesome-1.1/component/Manifest.xml"));
+				Assert.Equal ("# awesome details", EntryText (tool.InDir ("awesome-1.1.xam"), "awesome-1.1/component/Details.md"));
+				Assert.Equal (File.ReadAllText (tool.InDir ("awesome", "samples", "AwesomeSample", "AwesomeSample.sln")),
+					EntryText (tool.InDir ("awesome-1.1.xam"), "awesome-1.1/samples/AwesomeSample/AwesomeSample.sln"));
 			}
 		}
 
