@@ -53,9 +53,9 @@ namespace Xamarin.Components {
                 break;
             // A Windows Phone 8.1 library also serves the 8.0, 7.1 and 7.0 folders.
             case "Silverlight,Version=v4.0,Profile=WindowsPhone81":
+                yield return ComponentTarget.WinPhone_8_1;
                 yield return ComponentTarget.WinPhone_8_0;
                 yield return ComponentTarget.WinPhone_7_1;
-                yield return ComponentTarget.WinPhone_8_1;
                 yield return ComponentTarget.WinPhone_7_0;
                 yield return ComponentTarget.Mobile;
                 break;

@@ -44,7 +44,7 @@ namespace Xamarin.Components
 			if (package.Length <= 0L)
 				throw new InvalidPackageException (string.Format ("The package in file {0} is invalid because the file is 0 bytes.", path));
 
-			var cp = new ComponentPackage (path);
+			using var cp = new ComponentPackage (path);
 			var info = new ComponentInfo {
 				Alias = cp.Manifest.Id,
 				Description = cp.Details,

@@ -10,7 +10,7 @@ namespace Xamarin.Components.Packaging
 	/// A package represents an XAM file containing a component.
 	/// </summary>
 	[Serializable]
-	public class ComponentPackage
+	public class ComponentPackage : IDisposable
 	{
 		#region Constants
 
@@ -209,9 +209,9 @@ namespace Xamarin.Components.Packaging
 
 		private void CheckAllEntriesAreRooted ()
 		{
-			// The prefix test has no trailing '/', so an entry under "Foo-1.2x/" also passes for
-			// root "Foo-1.2".
-			var allRooted = zipEntries.All (x => x.StartsWith (name.RootDirectoryName));
+			// The prefix test ends with '/', so an entry under "Foo-1.2x/" does not pass for root
+			// "Foo-1.2".
+			var allRooted = zipEntries.All (x => x.StartsWith (name.RootDirectoryName + "/"));
 
 			if (!allRooted) {
 				throw new InvalidPackageException ("Not all entries in file are rooted in " + name.RootDirectoryName + ". " +
@@ -291,9 +291,10 @@ namespace Xamarin.Components.Packaging
 					sizeString = fileName.Substring (sizeSeparatorOffset + 1, retinaIndex - sizeSeparatorOffset - 1);
 				}
 
-				// Only the width before 'x' is kept; a non-numeric width makes int.Parse throw
-				// FormatException rather than InvalidPackageException.
-				var spaceIndex = int.Parse (sizeString.Split ('x').First ());
+				// Only the width before 'x' is kept; a non-numeric width makes the package invalid.
+				int spaceIndex;
+				if (!int.TryParse (sizeString.Split ('x').First (), out spaceIndex))
+					throw new InvalidPackageException ("Icon names must contain an underscore '_' followed by the dimensions of the icon. E.g., Component_512x512.png");
 
 				// Only a suffix of exactly "2x" after '@' marks retina; any other suffix is stored
 				// as non-retina.
@@ -393,8 +394,8 @@ namespace Xamarin.Components.Packaging
 
 			// Each lib entry is cut down to its first segment after lib/, so
 			// "Foo-1.2/lib/ios/a.dll" adds "ios"; Distinct removes repeats. An entry with no
-			// further '/' would make Substring throw.
-			this.frameworks.AddRange (lib.Where (x => x != libPath).Select (x => { var ret = x.Replace (libPath, String.Empty); return ret.Substring(0,ret.IndexOf('/')); }).Distinct ());
+			// further '/' makes the package invalid.
+			this.frameworks.AddRange (lib.Where (x => x != libPath).Select (x => { var ret = x.Replace (libPath, String.Empty); if (ret.IndexOf ('/') == -1) throw new InvalidPackageException ("Library " + x + " must lie in a framework folder under lib."); return ret.Substring(0,ret.IndexOf('/')); }).Distinct ());
 		}
 
 		/// <summary>
@@ -501,11 +502,24 @@ namespace Xamarin.Components.Packaging
 			}
 
 			zipFile = new ZipFile (file);
-			zipEntries = zipFile.Cast<ZipEntry> ().Select (x => x.Name).ToArray ();
+			try {
+				zipEntries = zipFile.Cast<ZipEntry> ().Select (x => x.Name).ToArray ();
 
-			name = new ComponentPackageFileName (file);
+				name = new ComponentPackageFileName (file);
 
-			Init ();
+				Init ();
+			} catch {
+				zipFile.Close ();
+				throw;
+			}
+		}
+
+		/// <summary>
+		/// Closes the package file.
+		/// </summary>
+		public void Dispose ()
+		{
+			zipFile.Close ();
 		}
 	}
 }

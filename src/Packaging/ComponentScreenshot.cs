@@ -43,7 +43,7 @@ namespace Xamarin.Components.Packaging {
                 path = path.Replace ('/', '\\');
 
             if (retina) {
-                var ext = ".png";
+                var ext = Path.GetExtension (path);
                 // Insert the @2x.
                 path = path.Substring (0, path.Length - ext.Length) + "@2x" + ext;
             }

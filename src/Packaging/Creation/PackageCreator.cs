@@ -67,7 +67,7 @@ namespace Xamarin.Components.Packaging.Creation
 
 		public void ValidatePackage (string packagePath)
 		{
-			new ComponentPackage (packagePath);
+			new ComponentPackage (packagePath).Dispose ();
 		}
 
 		public void CreatePackage (PackageSpec spec)
@@ -508,7 +508,7 @@ namespace Xamarin.Components.Packaging.Creation
 
 			// MD5 is used here only to tell whether two files have the same content. It is not
 			// used for integrity or security.
-			var md5 = MD5.Create ();
+			using var md5 = MD5.Create ();
 			using (var fs = File.OpenRead (asmPath1)) {
 				binary1hash = md5.ComputeHash (fs);
 			}
@@ -681,12 +681,14 @@ namespace Xamarin.Components.Packaging.Creation
 				throw new ApplicationException ("Could not find index.xml");
 
 			var outputFile = Path.GetTempFileName ();
-			Utility.Exe ("mdoc", "export-msxdoc", "--debug", firstDirectoryWithIndex, "-o", outputFile);
-			
-			foreach (var library in spec.LibrarySpecs)
-				WriteFile (zipStream, spec.PackageFileName.RootDirectoryName + "/lib/" + library.Framework + "/" + Path.GetFileNameWithoutExtension (library.FilePath) + ".xml", outputFile);
-			
-			File.Delete (outputFile);
+			try {
+				Utility.Exe ("mdoc", "export-msxdoc", "--debug", firstDirectoryWithIndex, "-o", outputFile);
+
+				foreach (var library in spec.LibrarySpecs)
+					WriteFile (zipStream, spec.PackageFileName.RootDirectoryName + "/lib/" + library.Framework + "/" + Path.GetFileNameWithoutExtension (library.FilePath) + ".xml", outputFile);
+			} finally {
+				File.Delete (outputFile);
+			}
 		}
 		
 		void WriteSourceFile (string path, PackageSpec spec)
