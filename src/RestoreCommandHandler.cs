@@ -22,6 +22,7 @@ namespace Xamarin.Components
 		
 		HashSet<string> filesWithProgress = new HashSet<string>();
 		System.Threading.AutoResetEvent waiter = null;
+		bool downloadFailed;
 		
 		public string InvokedName { get; set; }
 
@@ -159,15 +160,13 @@ namespace Xamarin.Components
 			File.Copy (icon, Path.Combine (projectDir, iconBase), true);
 			File.Copy (info, Path.Combine (projectDir, infoBase), true);
 			
-			UnpackComponent (package, projectDir);
-			
-			return true;
+			return UnpackComponent (package, projectDir);
 		}
 
 		//
-		// Extract the given file into the specified destination directory
+		// Extract the given file into the specified destination directory; false when it fails
 		//
-		void UnpackComponent (string file, string destinationDirectory)
+		bool UnpackComponent (string file, string destinationDirectory)
 		{
 			try {
 				string resultingDir = Path.GetFileNameWithoutExtension (file);
@@ -178,13 +177,18 @@ namespace Xamarin.Components
 				
 				UnpackZip (file, ignore ?? resultingDir, Path.Combine (destinationDirectory, resultingDir), (progress) => {
 				});
-			} catch (Exception) {
+				return true;
+			} catch (Exception ex) {
+				Log.Error ("Unable to unpack component {0}: {1}", file, ex.Message);
+				// Only this component's own folder is removed; the others in the destination stay.
+				var componentDirectory = Path.Combine (destinationDirectory, Path.GetFileNameWithoutExtension (file));
 				try {
-					if (Directory.Exists (destinationDirectory))
-						Directory.Delete (destinationDirectory, true);
+					if (Directory.Exists (componentDirectory))
+						Directory.Delete (componentDirectory, true);
 				} catch (Exception cleanEx) {
 					Log.Error ("Unable to clean up after failing to unpack component: {0}", cleanEx.Message);
 				}
+				return false;
 			}
 		}
 		
@@ -225,7 +229,7 @@ namespace Xamarin.Components
 					
 					Directory.CreateDirectory (Path.GetDirectoryName (name));
 					
-					using (FileStream streamWriter = File.OpenWrite (name)) {
+					using (FileStream streamWriter = File.Create (name)) {
 						var stream = fz.GetInputStream (ze);
 						int size;
 						while ((size = stream.Read (buf, 0, buf.Length)) > 0) {
@@ -271,6 +275,7 @@ namespace Xamarin.Components
 				if (e.Error != null) {
 					Log.Error ("Failed to download {0}: {1}", e.UserState as string,
 						e.Error.Message);
+					downloadFailed = true;
 				}
 				
 				waiter.Set ();
@@ -330,6 +335,7 @@ namespace Xamarin.Components
 			}
 			
 			waiter = new System.Threading.AutoResetEvent (false);
+			downloadFailed = false;
 			
 			// Download each needed file, waiting until each download finishes
 			foreach (var kvp in toDownload) {
@@ -337,7 +343,7 @@ namespace Xamarin.Components
 				Download (kvp.Key, Path.Combine (targetDir, kvp.Value));
 				waiter.WaitOne ();
 			}
-			return true;
+			return !downloadFailed;
 		}
 		
 		// Item 1 is the component ID, 2 is the version (the highest available if it's unspecified), 3 indicates whether it's a trial

@@ -77,9 +77,19 @@ namespace Xamarin.Components.Tests
 				Directory.CreateDirectory (store.Tool.InDir ("app", "App"));
 				File.WriteAllText (store.Tool.InDir ("app", "App.sln"), "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"App\", \"App\\App.csproj\", \"{11111111-2222-3333-4444-555555555555}\"\nEndProject\n");
 				File.WriteAllText (store.Tool.InDir ("app", "App", "App.csproj"), "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><ItemGroup>" +
-					"<XamarinComponentReference Include=\"awesome\"><Version>1.0</Version></XamarinComponentReference></ItemGroup></Project>");
+					"<XamarinComponentReference Include=\"awesome\"><Version>1.0</Version></XamarinComponentReference>" +
+					"<XamarinComponentReference Include=\"awesome\"><Version>2.0</Version></XamarinComponentReference></ItemGroup></Project>");
+				// A broken package already in the cache fails on its own and leaves the other restored.
+				var cache = Path.Combine (store.Tool.Env ["XDG_CACHE_HOME"], "Xamarin");
+				Directory.CreateDirectory (Path.Combine (cache, "ComponentInfo"));
+				Directory.CreateDirectory (Path.Combine (cache, "Components"));
+				File.WriteAllText (Path.Combine (cache, "ComponentInfo", "awesome-2.0.png"), "icon");
+				File.WriteAllText (Path.Combine (cache, "ComponentInfo", "awesome-2.0.info"), "{}");
+				using (var zip = ZipFile.Open (Path.Combine (cache, "Components", "awesome-2.0.xam"), ZipArchiveMode.Create))
+					zip.CreateEntry ("wrong-root/file.txt");
 				var result = store.Tool.Run (null, "restore", store.Tool.InDir ("app", "App.sln"));
 				Assert.Contains ("Successfully restored awesome v1.0", result.Output);
+				Assert.Contains ("Failed to restore awesome v2.0", result.Output);
 				Assert.True (File.Exists (store.Tool.InDir ("app", "Components", "awesome-1.0", "lib", "ios", "Awesome.dll")));
 			}
 		}

@@ -23,7 +23,8 @@ namespace Xamarin.Components.Ide.ApiClients
 		{
 			var q = System.Web.HttpUtility.ParseQueryString ("");
 			foreach (var prop in TypeDescriptor.GetProperties (value.GetType ()).Cast<PropertyDescriptor> ()) {
-				q.Add (prop.Name, System.Web.HttpUtility.UrlEncode (prop.GetValue (value).ToString ()));
+				// The collection encodes each value when it is turned into a string.
+				q.Add (prop.Name, prop.GetValue (value).ToString ());
 			}
 			return q;
 		}
