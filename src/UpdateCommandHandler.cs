@@ -86,7 +86,7 @@ namespace Xamarin.Components
 				zipStream = null;
 			} catch (Exception e) {
 				CleanUpZipFile (zf, zipStream, downloadLocation);
-				CleanUpExtractedFiles ();
+				CleanUpExtractedFiles (currentLocation);
 				Log.Fatal ("Could not extract update: {0}", 1, e.Message);
 			} finally {
 				CleanUpZipFile (zf, zipStream, downloadLocation);
@@ -94,7 +94,7 @@ namespace Xamarin.Components
 
 			var oldLocation = Assembly.GetExecutingAssembly ().Location;
 			try {
-				File.Move (oldLocation, Path.ChangeExtension (oldLocation, ".old"));
+				File.Move (oldLocation, Path.ChangeExtension (oldLocation, ".old"), true);
 			} catch (Exception e) {
 				Log.Fatal ("Could not move old version to self-update: {0}", 1, e.Message);
 			}
@@ -109,10 +109,10 @@ namespace Xamarin.Components
 			Environment.Exit (0);
 		}
 
-		static void CleanUpExtractedFiles ()
+		static void CleanUpExtractedFiles (string directory)
 		{
 			try {
-				foreach (var file in Directory.GetFiles (".", "*.new")) {
+				foreach (var file in Directory.GetFiles (directory, "*.new")) {
 					File.Delete (file);
 				}
 			} catch (Exception e) {

@@ -126,6 +126,8 @@ namespace Xamarin.Components.Tests
 				using (var zip = ZipFile.Open (Path.Combine (store.Data, "updates", "9.0.0.0.zip"), ZipArchiveMode.Create))
 				using (var writer = new StreamWriter (zip.CreateEntry ("xamarin-component.dll").Open ()))
 					writer.Write ("new build");
+				// A backup left by an earlier update is replaced.
+				File.WriteAllText (Path.Combine (copy, "xamarin-component.old"), "older build");
 				var result = store.Tool.Run (null, "update");
 				Assert.Contains ("xamarin-component v9.0.0.0 is available", result.Output);
 				Assert.Equal ("new build", File.ReadAllText (store.Tool.Program));
