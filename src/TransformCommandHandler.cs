@@ -93,11 +93,14 @@ namespace Xamarin.Components
 					source = new ZipFile (file);
 				} catch (Exception exc) {
 					Log.Error ("Could not open source file {0} for extraction: {1}", file, exc.Message);
+					pakStream.Dispose ();
 					continue;
 				}
 
-				// The using disposes the output stream on every exit from this block, including
-				// the continue statements below.
+				// The usings dispose the package, the output stream and the source zip on every
+				// exit from this block, including the continue statements below.
+				using (package)
+				using (source)
 				using (pakStream) {
 					var pb = new PackageBuilder ();
 
@@ -186,8 +189,8 @@ namespace Xamarin.Components
 					continue;
 				}
 
-				// The component manifest is left out of the extras.
-				if (Path.GetFileName (name) == "Manifest.xml")
+				// The component manifest is left out of the extras, and folders come with their files.
+				if (Path.GetFileName (name) == "Manifest.xml" || item.IsDirectory)
 					continue;
 
 				try {
@@ -281,6 +284,10 @@ namespace Xamarin.Components
 					continue;
 				}
 
+				// Folders come with their files.
+				if (item.IsDirectory)
+					continue;
+
 				try {
 					Directory.CreateDirectory (Path.GetDirectoryName (entryPath));
 				} catch (Exception exc) {
@@ -371,7 +378,21 @@ namespace Xamarin.Components
 				var libEntries = zf.Cast<ZipEntry> ().Where (ze => ze.IsFile && ze.Name.StartsWith (pathInsideZip));
 
 				// Where to put these inside the package.
-				var packagePath = "lib/" + GetTargetFramework (lib);
+				string packagePath;
+				try {
+					packagePath = "lib/" + GetTargetFramework (lib);
+				} catch (ArgumentException exc) {
+					Log.Error ("Could not repackage library: {0}", exc.Message);
+					try {
+						Directory.Delete (tempDir, true);
+					} catch {
+						Log.Warn ("Could not clean up temporary directory {0}", 
+							tempDir);
+					}
+
+					didBreakEarly = true;
+					break;
+				}
 
 				var manifestFiles = new List<ManifestFile> ();
 

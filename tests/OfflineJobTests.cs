@@ -186,7 +186,16 @@ namespace Xamarin.Components.Tests
 		{
 			using (var tool = new Tool ()) {
 				var xam = tool.MakePackage ();
-				Assert.Equal (0, tool.Run (null, "transform", xam).Code);
+				// A package whose framework has no NuGet name is skipped, and the next is still written.
+				Directory.CreateDirectory (tool.InDir ("bad"));
+				File.Copy (xam, tool.InDir ("bad", "awesome-1.0.xam"));
+				using (var archive = ZipFile.Open (tool.InDir ("bad", "awesome-1.0.xam"), ZipArchiveMode.Update))
+					archive.CreateEntryFromFile (tool.InDir ("awesome", "lib", "ios", "Awesome.dll"), "awesome-1.0/lib/tvos/Awesome.dll");
+				using (var archive = ZipFile.Open (xam, ZipArchiveMode.Update)) {
+					archive.CreateEntry ("awesome-1.0/component/screenshots/");
+					archive.CreateEntry ("awesome-1.0/samples/AwesomeSample/");
+				}
+				Assert.Equal (0, tool.Run (null, "transform", tool.InDir ("bad", "awesome-1.0.xam"), xam).Code);
 				var entries = Entries (Path.Combine (Path.GetDirectoryName (xam), "awesome.1.0.nupkg"));
 				Assert.Contains ("lib/MonoTouch10/Awesome.dll", entries);
 				Assert.Contains ("extras/Details.md", entries);
