@@ -66,7 +66,7 @@ namespace Xamarin.Components
 			TryDeleteFile (pngFilename);
 
 			File.Copy (path, componentFilename, true);
-			File.WriteAllBytes (pngFilename, cp.GetIcon (512, false) ?? cp.GetIcon (128, false));
+			File.WriteAllBytes (pngFilename, cp.GetIcon (512, false) ?? cp.GetIcon (128, false) ?? cp.GetIcon (512, true) ?? cp.GetIcon (128, true));
 			File.WriteAllText (jsonFilename, JsonConvert.SerializeObject (info));
 		}
 

@@ -151,6 +151,7 @@ namespace Xamarin.Components {
 					var loginCmd = new LoginCommandHandler{ Retry = false, InvokedName = "login" };
 					MainClass.CurrentCommand = loginCmd;
 					loginCmd.Invoke (new [] { user, development ? "--development" : staging ? "--staging" : "", "--password=" + password });
+					MainClass.CurrentCommand = handler;
 				}
 			}
 		}
@@ -261,8 +262,9 @@ namespace Xamarin.Components {
 			}
 
 			var serverDomain = String.Join (".", new Uri (server).Host.Split ('.').Skip (1));
-			// Any line starting with the domain counts as a cookie. Its value is not checked.
-			return File.ReadAllLines (cookieJarPath).Any (l => l.StartsWith (serverDomain));
+			// Any line starting with the domain and its comma counts as a cookie. Its value is not
+			// checked.
+			return File.ReadAllLines (cookieJarPath).Any (l => l.StartsWith (serverDomain + ","));
 		}
 
 		#endregion
@@ -272,11 +274,17 @@ namespace Xamarin.Components {
 			Console.Write ("Password: ");
 			var password = new StringBuilder ();
 			while (true) {
-				// Keys are not echoed. Every key except Enter is appended as typed.
+				// Keys are not echoed. Backspace removes the last character, and every other key
+				// except Enter is appended as typed.
 				var key = Console.ReadKey (true);
 				if (key.Key == ConsoleKey.Enter) {
 					Console.WriteLine ();
 					break;
+				}
+				if (key.Key == ConsoleKey.Backspace) {
+					if (password.Length > 0)
+						password.Length--;
+					continue;
 				}
 				password.Append (key.KeyChar);
 			}
@@ -290,7 +298,10 @@ namespace Xamarin.Components {
 			var resp = Console.ReadLine ();
 			if (!canBeNull) {
 				// When null is not allowed, blank or whitespace answers re-prompt.
+				// The input ending leaves no answer to wait for.
 				while (String.IsNullOrWhiteSpace (resp)) {
+					if (resp == null)
+						Log.Fatal ("No answer given before the input ended.");
 					Console.Write (prompt);
 					resp = Console.ReadLine ();
 				}
