@@ -40,14 +40,14 @@ namespace Xamarin.Components.Packaging
 		public string Name {
 			get { return name; }
 			// The name may be at most 80 characters; the check is done in ComponentManifest.
-			set { name = ComponentManifest.CheckValueLength (value, "name", "sample", 80); }
+			set { name = ComponentManifest.CheckValueLength (value, "name", "sample", ComponentManifest.NameLength); }
 		}
 
 		string summary;
 		public string Summary {
 			get { return summary; }
 			// The summary may be at most 160 characters.
-			set { summary = ComponentManifest.CheckValueLength (value, "summary", "sample", 160); }
+			set { summary = ComponentManifest.CheckValueLength (value, "summary", "sample", ComponentManifest.SummaryLength); }
 		}
 
 		public string SolutionFile {

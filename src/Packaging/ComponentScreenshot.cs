@@ -32,7 +32,7 @@ namespace Xamarin.Components.Packaging {
         }
         public string Title {
             get { return title; }
-            set { title = ComponentManifest.CheckValueLength (value, "title", "screenshot", 80); }
+            set { title = ComponentManifest.CheckValueLength (value, "title", "screenshot", ComponentManifest.NameLength); }
         }
 
         public string GetFilePath (bool retina)
