@@ -168,6 +168,7 @@ namespace Xamarin.Components
 		//
 		bool UnpackComponent (string file, string destinationDirectory)
 		{
+			var componentDirectory = Path.Combine (destinationDirectory, Path.GetFileNameWithoutExtension (file));
 			try {
 				string resultingDir = Path.GetFileNameWithoutExtension (file);
 				string ignore = null;
@@ -175,13 +176,12 @@ namespace Xamarin.Components
 				if (resultingDir.EndsWith ("-trial", StringComparison.OrdinalIgnoreCase))
 					ignore = resultingDir.Remove (resultingDir.Length - "-trial".Length);
 				
-				UnpackZip (file, ignore ?? resultingDir, Path.Combine (destinationDirectory, resultingDir), (progress) => {
+				UnpackZip (file, ignore ?? resultingDir, componentDirectory, (progress) => {
 				});
 				return true;
 			} catch (Exception ex) {
 				Log.Error ("Unable to unpack component {0}: {1}", file, ex.Message);
 				// Only this component's own folder is removed; the others in the destination stay.
-				var componentDirectory = Path.Combine (destinationDirectory, Path.GetFileNameWithoutExtension (file));
 				try {
 					if (Directory.Exists (componentDirectory))
 						Directory.Delete (componentDirectory, true);
